@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+namespace SmartReferPACS.Models
+{
+    public class User
+    {
+        public int Id { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+
+    }
+}

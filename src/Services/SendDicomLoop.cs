@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+using RestSharp;
+
+namespace SmartReferPACS.Services
+{
+    public class SendDicomLoop
+    {
+    }
+}

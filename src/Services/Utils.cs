@@ -1,0 +1,27 @@
+using System;
+namespace SmartReferPACS.Services
+{
+    public class Utils
+    {
+        public static DateTime ToDateFromDicom(string _strDate)
+        {
+            if (_strDate != "" && _strDate.Length > 7)
+            {
+                //20091209
+                var Byear = _strDate.Substring(0, 4);
+                var Bmont = _strDate.Substring(4, 2);
+                var Bday = _strDate.Substring(6, 2);
+                return DateTime.Parse(Bmont + "/" + Bday + "/" + Byear);
+            }
+
+            return DateTime.Now;
+        }
+
+        public static string ToDateSQL(string date)
+        {
+            var req_date = DateTime.Parse(date);
+            return (req_date.Year.ToString("0000") + "-" + req_date.Month.ToString("00") + "-" + req_date.Day.ToString("00"));
+
+        }
+    }
+}
