@@ -11,7 +11,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using SmartReferPACS.Models;
-using SmartReferPACS.Services.Interfaces;
+using RestSharp.Extensions;
 using System.Security.Claims;
 
 namespace SmartReferPACS.Controllers

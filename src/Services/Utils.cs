@@ -1,9 +1,9 @@
 using System;
 namespace SmartReferPACS.Services
 {
-    public class Utils
+    public static class Utils
     {
-        public static DateTime ToDateFromDicom(string _strDate)
+        public static DateTime ToDateFromDicom(this string _strDate)
         {
             if (_strDate != "" && _strDate.Length > 7)
             {
@@ -17,7 +17,7 @@ namespace SmartReferPACS.Services
             return DateTime.Now;
         }
 
-        public static string ToDateSQL(string date)
+        public static string ToDateSQL(this string date)
         {
             var req_date = DateTime.Parse(date);
             return (req_date.Year.ToString("0000") + "-" + req_date.Month.ToString("00") + "-" + req_date.Day.ToString("00"));

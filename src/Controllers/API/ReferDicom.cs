@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
-using SmartReferPACS.Controllers.DTO;
 using SmartReferPACS.Models;
 using SmartReferPACS.Services;
 

@@ -58,8 +58,8 @@ namespace SmartReferPACS.Controllers.API
                             PatientSex = value.GetString(Dicom.DicomTag.PatientSex),
                             StudyInstanceUID = value.GetString(Dicom.DicomTag.StudyInstanceUID),
                             StudyId = value.GetString(Dicom.DicomTag.StudyID),
-                            NumberOfStudySeries = (value.GetString(Dicom.DicomTag.NumberOfStudyRelatedSeries) == "" ? "1" : ""),
-                            NubmerOfStudySeriesInstance = (value.GetString(Dicom.DicomTag.NumberOfStudyRelatedInstances) == "" ? "1" : ""),
+                            NumberOfStudySeries = (value.GetString(Dicom.DicomTag.NumberOfStudyRelatedSeries) == "" ? "1" : value.GetString(Dicom.DicomTag.NumberOfStudyRelatedSeries)),
+                            NubmerOfStudySeriesInstance = (value.GetString(Dicom.DicomTag.NumberOfStudyRelatedInstances) == "" ? "1" : value.GetString(Dicom.DicomTag.NumberOfStudyRelatedInstances)),
                         };
                         try
                         {

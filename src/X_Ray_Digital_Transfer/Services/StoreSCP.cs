@@ -1,8 +1,6 @@
 using Dicom;
-using Dicom.IO.Buffer;
 using Dicom.Log;
 using Dicom.Network;
-using Dicom.Printing;
 using System;
 using System.Text;
 using System.Threading.Tasks;
