@@ -125,7 +125,7 @@ namespace SmartReferPACS.Controllers
             return RedirectToAction("Config");
         }
 
-        public IActionResult SaveThisConfig(string ip, string port, string ae, string token, string referapi, string myserverapi, string linenotifytoken)
+        public IActionResult SaveThisConfig(string ip, string port, string ae, string token, string referapi, string myserverapi, string linenotifytoken, string centerapi, string linenotifyapi)
         {
 
             var filename = FILE_CONFIG_THIS_SERVER;
@@ -137,6 +137,8 @@ namespace SmartReferPACS.Controllers
             json.Add("referapi", referapi);
             json.Add("myserverapi", myserverapi);
             json.Add("linenotifytoken", linenotifytoken);
+            json.Add("centerapi", centerapi);
+            json.Add("linenotifyapi", linenotifyapi);
 
             string json2text = JsonConvert.SerializeObject(json);
             System.IO.File.WriteAllText(filename, json2text);

@@ -68,7 +68,7 @@ namespace SmartReferPACS.Controllers
                 dtEnd = DateTime.Parse(dateEnd);
             }
 
-            var client = new RestClient("https://pacs-center.example/api/getdata?pcucode=" + pcucode + "&dateStart="+dtStart.ToShortDateString() + "&dateEnd="+dtEnd.ToShortDateString());
+            var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/getdata?pcucode=" + pcucode + "&dateStart="+dtStart.ToShortDateString() + "&dateEnd="+dtEnd.ToShortDateString());
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);
@@ -110,7 +110,7 @@ namespace SmartReferPACS.Controllers
                 dtStart = DateTime.Parse(dateStart);
                 dtEnd = DateTime.Parse(dateEnd);
             }
-            string uri = "https://pacs-center.example/api/getdatain?pcucode=" + pcucode + "&dateStart=" + dtStart.ToShortDateString() + "&dateEnd=" + dtEnd.ToShortDateString();
+            string uri = config.StoreScp.CenterAPIUrl + "/api/getdatain?pcucode=" + pcucode + "&dateStart=" + dtStart.ToShortDateString() + "&dateEnd=" + dtEnd.ToShortDateString();
             var client = new RestClient(uri);
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
@@ -134,7 +134,7 @@ namespace SmartReferPACS.Controllers
         public IActionResult ImagePeview(string folderName, string cid)
         {
             string UserDownload = this.User.Claims.FirstOrDefault(c => c.Type == "FullName").Value;
-            var client = new RestClient("https://pacs-center.example/api/downloaddicom?id="+folderName+"&userDownload="+UserDownload);
+            var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/downloaddicom?id="+folderName+"&userDownload="+UserDownload);
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);
@@ -159,7 +159,7 @@ namespace SmartReferPACS.Controllers
 
         public IActionResult GetImage(string folderName, string fileName)
         {
-            var client = new RestClient("https://pacs-center.example/api/getimage?folderName=" + folderName + "&fileName=" + Path.GetFileNameWithoutExtension(fileName) + ".jpg");
+            var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/getimage?folderName=" + folderName + "&fileName=" + Path.GetFileNameWithoutExtension(fileName) + ".jpg");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);
@@ -195,7 +195,7 @@ namespace SmartReferPACS.Controllers
                 Directory.CreateDirectory(pathFolder);
             }
 
-            var client = new RestClient("https://pacs-center.example/api/downloaddicom?id=" + folderName + "&userDownload=" + FullName);
+            var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/downloaddicom?id=" + folderName + "&userDownload=" + FullName);
             client1.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);
@@ -225,7 +225,7 @@ namespace SmartReferPACS.Controllers
         private void DownloadDicom(string filePath,string folderName, string fileName)
         {
 
-            var client = new RestClient("https://pacs-center.example/api/getfile?folderName=" + folderName + "&fileName=" + fileName );
+            var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/getfile?folderName=" + folderName + "&fileName=" + fileName );
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);

@@ -11,7 +11,7 @@ namespace SmartReferPACS.Services
         /// </summary>
         public bool SendMessage(string token, string message)
         {
-            var client = new RestClient("https://notify-api.line.me/api/notify");
+            var client = new RestClient(new MyConfig().StoreScp.LineNotifyAPIUrl);
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
             request.AddHeader("Content-Type", "multipart/form-data");

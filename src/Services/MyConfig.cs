@@ -41,8 +41,8 @@ namespace SmartReferPACS.Services
             {
                 string file = File.ReadAllText(StoreSCPPath);
                 var json = JsonConvert.DeserializeObject<JObject>(file);
-                // All seven keys must be present, including the notification token and both API
-                // URLs.
+                // All nine keys must be present, including the notification token and all four
+                // service URLs.
                 StoreScp = new StoreScpConfig
                 {
                     IPaddress = json["ip"].ToString(),
@@ -51,7 +51,9 @@ namespace SmartReferPACS.Services
                     SmartReferAPIUrl = json["referapi"].ToString(),
                     MyAPIToken = json["token"].ToString(),
                     MyAPIUrl = json["myserverapi"].ToString(),
-                    LineNotifyToken = json["linenotifytoken"].ToString()
+                    LineNotifyToken = json["linenotifytoken"].ToString(),
+                    CenterAPIUrl = json["centerapi"].ToString(),
+                    LineNotifyAPIUrl = json["linenotifyapi"].ToString()
                 };
             }
         }
@@ -73,5 +75,7 @@ namespace SmartReferPACS.Services
         public string MyAPIToken { get; set; }
         public string MyAPIUrl { get; set; }
         public string LineNotifyToken { get; set; }
+        public string CenterAPIUrl { get; set; }
+        public string LineNotifyAPIUrl { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace SmartReferPACS.Services
 {
     public class PACSCenterServer
     {
-        private string HOST_URL = "https://pacs.center.example";
+        private string HOST_URL = new MyConfig().StoreScp.CenterAPIUrl;
         private string HOST_TOKEN = "YOUR_HOST_TOKEN";
 
         public JArray Find(string ReferNo,string Username)

@@ -12,12 +12,14 @@ namespace SmartReferPACS.Services
     {
         private string tokenAPI;
         private string myApiUrl;
+        private string centerApiUrl;
 
         public WebServices()
         {
             MyConfig config = new MyConfig();
             tokenAPI = config.StoreScp.MyAPIToken;
             myApiUrl = config.StoreScp.MyAPIUrl;
+            centerApiUrl = config.StoreScp.CenterAPIUrl;
         }
         public List<JObject> FindDicom(string hn)
         {
@@ -74,7 +76,7 @@ namespace SmartReferPACS.Services
                 var listfile = Directory.GetFiles(path);
                 if (listfile.Length > 0)
                 {
-                    var client = new RestClient("https://pacs.hospital.example/api/uploaddicom");
+                    var client = new RestClient(centerApiUrl + "/api/uploaddicom");
                     client.Timeout = -1;
                     var request = new RestRequest(Method.POST);
                     request.AddHeader("token", "YOUR_UPLOAD_TOKEN");

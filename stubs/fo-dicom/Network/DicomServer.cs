@@ -116,7 +116,7 @@ namespace Dicom.Network
         public DicomDataset Dataset => File.Dataset;
 
         internal override void Send(string host, int port, string callingAe, string calledAe) =>
-            DicomStatus.FromToolOutput(Dcmtk.Run("storescu", Association(host, port, callingAe, calledAe, _fileName)));
+            DicomStatus.FromToolOutput(Dcmtk.Run("storescu", Association(host, port, callingAe, calledAe).Append(_fileName).ToArray()));
     }
 
     public class DicomCEchoResponse : DicomResponse
