@@ -55,13 +55,19 @@ namespace SmartReferPACS.Tests
         public void Dispose() => _process.Kill(true);
 
         /// <summary>Works on the program's own database, through its own model.</summary>
-        public T InProgramDb<T>(Func<Services.SQLiteDbContext, T> work)
+        public T InProgramDb<T>(Func<Services.SQLiteDbContext, T> work) => InProgramDir(() =>
+        {
+            using var db = new Services.SQLiteDbContext();
+            return work(db);
+        });
+
+        /// <summary>Runs the program's own code in the program's folder, where it reads its settings.</summary>
+        public T InProgramDir<T>(Func<T> work)
         {
             Directory.SetCurrentDirectory(ProgramDir);
             try
             {
-                using var db = new Services.SQLiteDbContext();
-                return work(db);
+                return work();
             }
             finally
             {
@@ -148,6 +154,14 @@ namespace SmartReferPACS.Tests
             request.Headers.Add("token", token);
             return http.Send(request).Content.ReadAsStringAsync().Result;
         }
+
+        /// <summary>A browser that keeps its cookies and shows redirects.</summary>
+        public static HttpClient Browser() =>
+            new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
+
+        /// <summary>Signs in and answers where the program sends the browser.</summary>
+        public static string SignIn(HttpClient browser, string username, string password) => browser.PostAsync("/Account/CheckLogin",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["password"] = password })).Result.Headers.Location?.ToString();
 
         /// <summary>Waits up to a minute for the condition.</summary>
         public static void Eventually(Func<bool> condition, string what)

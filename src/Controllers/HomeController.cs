@@ -158,6 +158,13 @@ namespace SmartReferPACS.Controllers
 
         public IActionResult ResetPass(string username, string newPass)
         {
+            if (username != null && newPass != null)
+            {
+                using var db = new SQLiteDbContext();
+                db.Users.Single(u => u.Username == username).Password = newPass;
+                db.SaveChanges();
+                return RedirectToAction("Users");
+            }
             return View();
         }
 
