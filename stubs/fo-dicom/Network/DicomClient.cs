@@ -16,9 +16,9 @@ namespace Dicom.Network
 
         DicomStatus(ushort code, string description) { Code = code; Description = description; }
 
-        public ushort Code { get; }
+        internal ushort Code { get; }
 
-        public string Description { get; }
+        internal string Description { get; }
 
         public override string ToString() => Description;
 

@@ -61,7 +61,7 @@ namespace Dicom.Network
             Proposed = proposed;
         }
 
-        public byte ID { get; }
+        internal byte ID { get; }
 
         public DicomUID AbstractSyntax { get; }
 
@@ -85,7 +85,7 @@ namespace Dicom.Network
 
         public string CalledAE { get; }
 
-        public string CallingAE { get; }
+        internal string CallingAE { get; }
 
         public List<DicomPresentationContext> PresentationContexts { get; } = new List<DicomPresentationContext>();
     }
