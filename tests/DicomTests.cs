@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -27,6 +29,9 @@ namespace SmartReferPACS.Tests
         [Fact]
         public void Listener_stores_under_the_study_and_rejects_another_called_AE()
         {
+            new StoreSCP("127.0.0.1", 11114);
+            Assert.Equal(0, Run("echoscu", "-aec", "ANY", "127.0.0.1", "11114").ExitCode);
+
             new StoreSCP("127.0.0.1", 11113, "SMARTPACS");
             var studyUid = NewUid();
             var file = MakeDicom(Directory.CreateTempSubdirectory().FullName, "LISTEN1", studyUid);
@@ -57,6 +62,11 @@ namespace SmartReferPACS.Tests
 
             Assert.Equal("ไม่มีภาพ", Post(Url + "/api/Search", Token, new Dictionary<string, string> { ["hn"] = "NOBODY-" + studyUid }));
             Assert.Equal("", Post(Url + "/api/Search", "wrong", new Dictionary<string, string> { ["hn"] = patientId }));
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            Assert.Equal(new DateTime(2024, 1, 2), "20240102".ToDateFromDicom());
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]
@@ -66,11 +76,17 @@ namespace SmartReferPACS.Tests
             var file = MakeDicom(Directory.CreateTempSubdirectory().FullName, "OLD-HN", studyUid);
             var newHn = "NEW-" + studyUid.Substring(5, 8);
 
-            new ConPACS().SendDicom(file, newHn);
+            new ConPACS().SendDicom(file, newHn).Wait();
 
-            Eventually(() => !File.Exists(file), "the sent file to be deleted");
+            Assert.False(File.Exists(file));
             var found = new ConPACS().Search(newHn).Result.Where(d => d != null).ToList();
             Assert.Equal(studyUid, Assert.Single(found).GetString(Dicom.DicomTag.StudyInstanceUID));
+
+            var unsent = MakeDicom(Path.GetDirectoryName(file), "OLD-HN", studyUid);
+            var offline = _host.WithSetting("config.cnf", "port", "9", () => new ConPACS());
+            Assert.ThrowsAny<Exception>(() => offline.SendDicom(unsent, newHn).Wait());
+            Assert.True(File.Exists(unsent));
+            Assert.Empty(Directory.GetFiles(Path.Combine(_host.TestDir, "temp")));
         }
     }
 }

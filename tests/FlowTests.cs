@@ -40,6 +40,7 @@ namespace SmartReferPACS.Tests
 
             Post(Url + "/api/GetDicomFile", Token, new Dictionary<string, string> { ["StudyInstanceUID"] = studyUid });
 
+            Assert.True(Directory.Exists(Path.Combine(_host.ProgramDir, "DICOM_SENDBOX", studyUid)) || new PACSCenterServer().Find(referNo, "tester").Count == 1);
             Eventually(() => new PACSCenterServer().Find(referNo, "tester").Count == 1, "the moved study to be uploaded");
         }
 
@@ -52,6 +53,12 @@ namespace SmartReferPACS.Tests
             var to = studyUid.Substring(12, 5);
             var ignored = NewUid();
             Post(Url + "/api/ReferDicom", "wrong", Job(ignored, referNo, from, to));
+            var waiting = NewUid();
+            foreach (var uid in new[] { waiting, NewUid() })
+            {
+                MakeDicom(Directory.CreateDirectory(Path.Combine(_host.ProgramDir, "DICOM_SENDBOX", uid)).FullName, "WAITING", uid);
+            }
+            _host.InProgramDb(db => db.Add(new ReferDicom { StudyInstanceUID = waiting, SmartReferNo = "SR-WAIT", NubmerOfStudySeriesInstance = "3", StatusMessage = "" }).Context.SaveChanges());
 
             Post(Url + "/api/ReferDicom", Token, Job(studyUid, referNo, from, to));
 
@@ -62,6 +69,12 @@ namespace SmartReferPACS.Tests
             Assert.Contains(referNo, Center("getdatain", to));
             Assert.DoesNotContain(referNo, Center("getdata", to));
             Eventually(() => ServicesLog().Contains("ReferNo=" + referNo), "the LINE notice");
+
+            var kept = Directory.CreateDirectory(Path.Combine(_host.TestDir, "DICOM_SENDBOX", NewUid())).FullName;
+            MakeDicom(kept, "KEPT", Path.GetFileName(kept));
+            var offline = _host.WithSetting("this_config.cnf", "centerapi", "http://127.0.0.1:9", () => new WebServices());
+            Assert.False(offline.SendDicomToServer(new ReferDicom { StudyInstanceUID = Path.GetFileName(kept) }));
+            Assert.Single(Directory.GetFiles(kept));
         }
 
         [Fact]
@@ -79,7 +92,7 @@ namespace SmartReferPACS.Tests
             Import("wrong", "IGNORED-" + referNo);
             Import(Token, "IMPORT-" + referNo);
 
-            Eventually(() => new ConPACS().Search("IMPORT-" + referNo).Result.Count == 2, "the study under the target HN");
+            Assert.Equal(2, new ConPACS().Search("IMPORT-" + referNo).Result.Count);
             Assert.Single(new ConPACS().Search("IGNORED-" + referNo).Result);
             Eventually(() => ServicesLog().Contains("รับภาพเข้า Pacs แล้ว\nReferNo=" + referNo), "the LINE notice");
         }

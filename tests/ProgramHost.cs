@@ -75,6 +75,24 @@ namespace SmartReferPACS.Tests
             }
         }
 
+        /// <summary>Makes the program's object while one setting in the tests' folder points elsewhere.</summary>
+        public T WithSetting<T>(string file, string key, string value, Func<T> make)
+        {
+            var path = Path.Combine(TestDir, file);
+            var saved = File.ReadAllText(path);
+            var json = Newtonsoft.Json.Linq.JObject.Parse(saved);
+            json[key] = value;
+            File.WriteAllText(path, json.ToString());
+            try
+            {
+                return make();
+            }
+            finally
+            {
+                File.WriteAllText(path, saved);
+            }
+        }
+
         /// <summary>What stubs/services printed, LINE notices among it (tests/run.sh sets the file).</summary>
         public static string ServicesLog() => File.ReadAllText(Environment.GetEnvironmentVariable("SERVICES_LOG"));
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using SmartReferPACS.Models;
@@ -80,6 +81,7 @@ namespace SmartReferPACS.Tests
             var image = browser.GetAsync(Regex.Match(page, "src=\"([^\"]*)\"").Groups[1].Value).Result;
             Assert.Equal("image/jpeg", image.Content.Headers.ContentType.MediaType);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, image.Content.ReadAsByteArrayAsync().Result.Take(2));
+            Assert.Equal(HttpStatusCode.OK, browser.GetAsync("/User/ImagePeview?cid=1100100100001&folderName=" + NewUid()).Result.StatusCode);
         }
 
         [Fact]
@@ -87,7 +89,7 @@ namespace SmartReferPACS.Tests
         {
             var upload = Upload();
             Hospital("hosp2", "pass2").GetAsync("/User/ImportDicom?cid=1100100100001&folderName=" + upload.Folder).Result.EnsureSuccessStatusCode();
-            Eventually(() => new ConPACS().Search("B-777").Result.Any(d => d?.GetString(Dicom.DicomTag.StudyInstanceUID) == upload.StudyUid), "the study under B-777");
+            Assert.Contains(new ConPACS().Search("B-777").Result, d => d?.GetString(Dicom.DicomTag.StudyInstanceUID) == upload.StudyUid);
         }
     }
 }

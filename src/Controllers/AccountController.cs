@@ -72,7 +72,7 @@ namespace SmartReferPACS.Controllers
                 IRestResponse response = client.Execute(request);
                 JObject ret = new JObject();
                 ret = JsonConvert.DeserializeObject<JObject>(response.Content);
-                if (Convert.ToBoolean(ret["ok"]))
+                if (Convert.ToBoolean(ret?["ok"]))
                 {
                     _logger.LogInformation("fullname:" + ret["payload"]["info"][0]["fullname"].ToString());
                 }

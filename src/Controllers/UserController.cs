@@ -141,9 +141,13 @@ namespace SmartReferPACS.Controllers
             IRestResponse response = client.Execute(request);
             System.Console.WriteLine(response.Content);
             string objJson = response.Content;
-            objJson = objJson.Substring(1, objJson.Length - 2);
-            objJson = objJson.Replace("\\", "");
-            JObject objs = JsonConvert.DeserializeObject<JObject>(objJson);
+            JObject objs = null;
+            if (response.IsSuccessful && objJson.Length > 1)
+            {
+                objJson = objJson.Substring(1, objJson.Length - 2);
+                objJson = objJson.Replace("\\", "");
+                objs = JsonConvert.DeserializeObject<JObject>(objJson);
+            }
 
             if (objJson.Length > 21)
             {
@@ -170,7 +174,7 @@ namespace SmartReferPACS.Controllers
             return File(response.RawBytes, "image/jpeg");
 
         }
-        public void ImportDicom(string cid, string folderName)
+        public async System.Threading.Tasks.Task ImportDicom(string cid, string folderName)
         {
             MyConfig config = new MyConfig();
             var apikey = this.User.Claims.FirstOrDefault(c => c.Type == "token").Value;
@@ -196,7 +200,7 @@ namespace SmartReferPACS.Controllers
             }
 
             var client = new RestClient(config.StoreScp.CenterAPIUrl + "/api/downloaddicom?id=" + folderName + "&userDownload=" + FullName);
-            client1.Timeout = -1;
+            client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", token);
             IRestResponse response = client.Execute(request);
@@ -214,7 +218,7 @@ namespace SmartReferPACS.Controllers
                 }
                 DownloadDicom(filePath, folderName , fileArr[j].ToString());
             }
-            MoveDocomToPacsAsync(folderName, hn);
+            await MoveDocomToPacsAsync(folderName, hn);
 
         }
         private static bool IsInsideFolder(string baseFolder, string path)
@@ -233,7 +237,7 @@ namespace SmartReferPACS.Controllers
 
 
         }
-        private async void MoveDocomToPacsAsync(string folder, string hn)
+        private async System.Threading.Tasks.Task MoveDocomToPacsAsync(string folder, string hn)
         {
             ConPACS conpacs = new ConPACS();
             string workFolder ="DOWNLOADS"+Path.DirectorySeparatorChar + folder;
@@ -246,7 +250,7 @@ namespace SmartReferPACS.Controllers
             }
             foreach (string file in fileArray)
             {
-                conpacs.SendDicom(file, hn);
+                await conpacs.SendDicom(file, hn);
             }
         }
     }

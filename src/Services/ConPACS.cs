@@ -58,9 +58,8 @@ namespace SmartReferPACS.Services
             var client = new DicomClient();
             client.AddRequest(cfindrequest);
 
-            // The archive's AE title is used as both calling and called AE. Convert.ToInt16 throws
-            // OverflowException for ports above 32767.
-            await client.SendAsync(pacsConfig["ip"].ToString(), Convert.ToInt16(pacsConfig["port"]), false, pacsConfig["ae"].ToString(), pacsConfig["ae"].ToString());
+            // The archive's AE title is used as both calling and called AE.
+            await client.SendAsync(pacsConfig["ip"].ToString(), Convert.ToInt32(pacsConfig["port"]), false, pacsConfig["ae"].ToString(), pacsConfig["ae"].ToString());
 
 
             return dsList;
@@ -81,7 +80,7 @@ namespace SmartReferPACS.Services
             client.AddRequest(cfindrequest);
 
             await client.SendAsync(pacsConfig["ip"].ToString(),
-                Convert.ToInt16(pacsConfig["port"]), false,
+                Convert.ToInt32(pacsConfig["port"]), false,
                 pacsConfig["ae"].ToString(),
                 pacsConfig["ae"].ToString());
 
@@ -103,7 +102,7 @@ namespace SmartReferPACS.Services
             client.AddRequest(cfindrequest);
 
             await client.SendAsync(pacsConfig["ip"].ToString(),
-                Convert.ToInt16(pacsConfig["port"]), false,
+                Convert.ToInt32(pacsConfig["port"]), false,
                 pacsConfig["ae"].ToString(),
                 pacsConfig["ae"].ToString());
 
@@ -130,10 +129,9 @@ namespace SmartReferPACS.Services
             };
             client.AddRequest(cmoverequest);
 
-            // Not awaited, so this method returns before the move finishes. The returned path is
-            // only computed, not checked.
-            client.SendAsync(pacsConfig["ip"].ToString(),
-                Convert.ToInt16(pacsConfig["port"]), false,
+            // Returns once the move has finished. The returned path is only computed, not checked.
+            await client.SendAsync(pacsConfig["ip"].ToString(),
+                Convert.ToInt32(pacsConfig["port"]), false,
                 pacsConfig["ae"].ToString(),
                 pacsConfig["ae"].ToString());
 
@@ -188,9 +186,9 @@ namespace SmartReferPACS.Services
         }
 
         /// <summary>
-        /// async void: callers cannot await completion, and exceptions do not reach them.
+        /// Completes when the archive has answered; a failure to reach it reaches the caller.
         /// </summary>
-        public async void SendDicom(string dicomFilePath, string NewHN)
+        public async Task SendDicom(string dicomFilePath, string NewHN)
         {
             var tempPath = System.IO.Directory.GetCurrentDirectory() + System.IO.Path.DirectorySeparatorChar+"temp";
             // A random name keeps concurrent sends from overwriting each other's temporary copy.
@@ -210,11 +208,17 @@ namespace SmartReferPACS.Services
             var dicomClient = new DicomClient();
             dicomClient.AddRequest(cStoreRQ);            
 
-            await dicomClient.SendAsync(pacsConfig["ip"].ToString(), Convert.ToInt16(pacsConfig["port"]), false, pacsConfig["ae"].ToString(), pacsConfig["ae"].ToString());
+            try
+            {
+                await dicomClient.SendAsync(pacsConfig["ip"].ToString(), Convert.ToInt32(pacsConfig["port"]), false, pacsConfig["ae"].ToString(), pacsConfig["ae"].ToString());
+            }
+            finally
+            {
+                File.Delete(tempPath + System.IO.Path.DirectorySeparatorChar + fileName);
+            }
 
-            // Both deletions run only after SendAsync completes. If sending throws, both files
-            // remain.
-            File.Delete(tempPath + System.IO.Path.DirectorySeparatorChar + fileName);
+            // The source file is deleted only after SendAsync completes. If sending throws, it
+            // remains.
             File.Delete(dicomFilePath);
         }
     }

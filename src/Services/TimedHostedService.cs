@@ -14,6 +14,7 @@ namespace SmartReferPACS.Services
     public class TimedHostedService : IHostedService, IDisposable
     {
         private int executionCount = 0;
+        private int working = 0;
         private readonly ILogger<TimedHostedService> _logger;
         private Timer _timer;
         private MyConfig config;
@@ -38,28 +39,42 @@ namespace SmartReferPACS.Services
 
         private void DoWork(object state)
         {
+            // A round that starts while the last one still works leaves the send box to it.
+            if (Interlocked.Exchange(ref working, 1) == 1)
+            {
+                return;
+            }
             var count = Interlocked.Increment(ref executionCount);
 
             var dirs = Directory.GetDirectories("DICOM_SENDBOX");
-            if (dirs.Length > 0)
+            foreach (var dir in dirs)
             {
-                var arrayDir = dirs[0].Split(Path.DirectorySeparatorChar);
+                var arrayDir = dir.Split(Path.DirectorySeparatorChar);
 
                 using (var db = new SQLiteDbContext())
                 {
                     var data = (from j in db.ReferJob
                                 where j.StudyInstanceUID == arrayDir[arrayDir.Length - 1] && j.Send == false
                                 select j).ToList();
+                    // A study that came in without a pending job waits for one.
+                    if (data.Count == 0)
+                    {
+                        continue;
+                    }
                     var item = data[0];
                     string _apiUrl = config.StoreScp.MyAPIUrl;
                     _logger.LogInformation("Monitor Loop Is Runing." + data[0].SmartReferNo);
                     data[0].StatusMessage = "กำลังส่ง...";
                     db.SaveChanges();
-                    var dirNuber = Directory.GetFiles(dirs[0]);
+                    var dirNuber = Directory.GetFiles(dir);
                     if (dirNuber.Length >= Convert.ToInt32(item.NubmerOfStudySeriesInstance))
                     {
 
-                        myWebService.SendDicomToServer(data[0]);
+                        // A failed upload keeps the study and its job for the next round.
+                        if (!myWebService.SendDicomToServer(data[0]))
+                        {
+                            continue;
+                        }
                         _logger.LogInformation("SendDicom Success.");
                         data[0].StatusMessage = "ส่งเรียบร้อย";
                         data[0].Send = true;
@@ -77,6 +92,7 @@ namespace SmartReferPACS.Services
             }
             _logger.LogInformation(
                 "Timed Hosted Service is working. Count: {Count}", count);
+            Interlocked.Exchange(ref working, 0);
 
 
         }

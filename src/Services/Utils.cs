@@ -11,7 +11,7 @@ namespace SmartReferPACS.Services
                 var Byear = _strDate.Substring(0, 4);
                 var Bmont = _strDate.Substring(4, 2);
                 var Bday = _strDate.Substring(6, 2);
-                return DateTime.Parse(Bmont + "/" + Bday + "/" + Byear);
+                return new DateTime(Convert.ToInt32(Byear), Convert.ToInt32(Bmont), Convert.ToInt32(Bday));
             }
 
             return DateTime.Now;

@@ -67,7 +67,7 @@ namespace SmartReferPACS.Services
             IRestResponse response = client.Execute(request);
         }
 
-        public void SendDicomToServer(ReferDicom data)
+        public bool SendDicomToServer(ReferDicom data)
         {
             var SEND_DICOM_PATH = "DICOM_SENDBOX";
             var path = SEND_DICOM_PATH + Path.DirectorySeparatorChar + data.StudyInstanceUID;
@@ -96,10 +96,15 @@ namespace SmartReferPACS.Services
                         request.AddFile("files", file);
                     }
                     IRestResponse response = client.Execute(request);
+                    if (!response.IsSuccessful)
+                    {
+                        return false;
+                    }
                     Directory.Delete(path, true);
                 }
 
             }
+            return true;
 
         }
     }

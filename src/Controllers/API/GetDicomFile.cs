@@ -27,7 +27,7 @@ namespace SmartReferPACS.Controllers.API
 
         // POST api/<GetDicomFile>
         [HttpPost]
-        public async void Post([FromHeader] string token, [FromForm] string StudyInstanceUID)
+        public async System.Threading.Tasks.Task Post([FromHeader] string token, [FromForm] string StudyInstanceUID)
         {
             MyConfig config = new MyConfig();
             PacsServerConfig pacsConfig = config.PacsServer;

@@ -44,7 +44,7 @@ namespace SmartReferPACS.Controllers.API
         }
         // POST api/<ImportToPACSController>
         [HttpPost]
-        public void Post([FromHeader] string token,[FromBody] ImportDicomData value)
+        public async Task Post([FromHeader] string token,[FromBody] ImportDicomData value)
         {
             MyConfig config = new MyConfig();
             PacsServerConfig pacsConfig = config.PacsServer;
@@ -52,7 +52,7 @@ namespace SmartReferPACS.Controllers.API
 
             if (token == scpConfig.MyAPIToken)
             {
-                Task.Run(() => {
+                await Task.Run(async () => {
 
                     if (!Directory.Exists("DOWNLOADS"))
                     {
@@ -80,7 +80,7 @@ namespace SmartReferPACS.Controllers.API
                                     continue;
                                 }
                                 System.IO.File.WriteAllBytes(_imagepath, _centerAPI.Downloadfile(result["FolderName"].ToString(), filename));
-                                _conpacs.SendDicom(_imagepath, value.TargetHN);
+                                await _conpacs.SendDicom(_imagepath, value.TargetHN);
                                 filePathList.Add(_imagepath);
                         }
                         Console.WriteLine();

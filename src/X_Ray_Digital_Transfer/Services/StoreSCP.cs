@@ -82,11 +82,11 @@ namespace X_Ray_Digital_Transfer.Services
 
             /// <summary>
             /// Rejects the whole association unless the called AE title exactly matches the
-            /// configured one. The comparison is case-sensitive.
+            /// configured one, if one is configured. The comparison is case-sensitive.
             /// </summary>
             public Task OnReceiveAssociationRequestAsync(DicomAssociation association)
             {
-                if (association.CalledAE != AEtitle)
+                if (AEtitle != null && association.CalledAE != AEtitle)
                 {
                     return SendAssociationRejectAsync(
                         DicomRejectResult.Permanent,
