@@ -218,7 +218,7 @@ namespace SmartReferPACS.Controllers
                 }
                 DownloadDicom(filePath, folderName , fileArr[j].ToString());
             }
-            await MoveDocomToPacsAsync(folderName, hn);
+            await MoveDicomToPacsAsync(folderName, hn);
 
         }
         private static bool IsInsideFolder(string baseFolder, string path)
@@ -237,7 +237,7 @@ namespace SmartReferPACS.Controllers
 
 
         }
-        private async System.Threading.Tasks.Task MoveDocomToPacsAsync(string folder, string hn)
+        private async System.Threading.Tasks.Task MoveDicomToPacsAsync(string folder, string hn)
         {
             ConPACS conpacs = new ConPACS();
             string workFolder ="DOWNLOADS"+Path.DirectorySeparatorChar + folder;

@@ -88,11 +88,11 @@ namespace SmartReferPACS.Services
             return dsList;
         }
 
-        public async Task<List<DicomDataset>> SearchImages(string _studyId, string _seriseUid)
+        public async Task<List<DicomDataset>> SearchImages(string _studyId, string _seriesUid)
         {
             List<DicomDataset> dsList = new List<DicomDataset>();
 
-            var cfindrequest = DicomCFindRequest.CreateImageQuery(_studyId, _seriseUid);
+            var cfindrequest = DicomCFindRequest.CreateImageQuery(_studyId, _seriesUid);
             cfindrequest.OnResponseReceived = (request, response) =>
             {
                 dsList.Add(response.Dataset);
@@ -170,8 +170,8 @@ namespace SmartReferPACS.Services
 
             output = filePath;
 
-            var DicomFile = new DicomFile(dataset);
-            DicomFile.Save(output);
+            var dicomFile = new DicomFile(dataset);
+            dicomFile.Save(output);
         }
 
 

@@ -18,14 +18,14 @@ namespace SmartReferPACS.Services
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", HOST_TOKEN);
             IRestResponse response = client.Execute(request);
-            string unixstring = response.Content;
+            string content = response.Content;
             // The body is JSON encoded inside a JSON string. Dropping the outer quotes and all
             // backslashes turns "[{\"id\":1}]" into [{"id":1}]. A body shorter than two characters
             // throws ArgumentOutOfRangeException.
-            unixstring = unixstring.Substring(1, unixstring.Length - 2);
-            unixstring = unixstring.Replace("\\","");
+            content = content.Substring(1, content.Length - 2);
+            content = content.Replace("\\","");
 
-            var json = JArray.Parse(unixstring);
+            var json = JArray.Parse(content);
             return json;
         }
 
@@ -36,11 +36,11 @@ namespace SmartReferPACS.Services
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", HOST_TOKEN);
             IRestResponse response = client.Execute(request);
-            string unixstring = response.Content;
-            unixstring = unixstring.Substring(1, unixstring.Length - 2);
-            unixstring = unixstring.Replace("\\", "");
+            string content = response.Content;
+            content = content.Substring(1, content.Length - 2);
+            content = content.Replace("\\", "");
 
-            var json = JObject.Parse(unixstring);
+            var json = JObject.Parse(content);
             Console.WriteLine(response.Content);
             return json;
         }

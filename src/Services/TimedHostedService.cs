@@ -66,8 +66,8 @@ namespace SmartReferPACS.Services
                     _logger.LogInformation("Monitor Loop Is Runing." + data[0].SmartReferNo);
                     data[0].StatusMessage = "กำลังส่ง...";
                     db.SaveChanges();
-                    var dirNuber = Directory.GetFiles(dir);
-                    if (dirNuber.Length >= Convert.ToInt32(item.NubmerOfStudySeriesInstance))
+                    var files = Directory.GetFiles(dir);
+                    if (files.Length >= Convert.ToInt32(item.NubmerOfStudySeriesInstance))
                     {
 
                         // A failed upload keeps the study and its job for the next round.

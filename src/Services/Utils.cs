@@ -8,10 +8,10 @@ namespace SmartReferPACS.Services
             if (_strDate != "" && _strDate.Length > 7)
             {
                 //20091209
-                var Byear = _strDate.Substring(0, 4);
-                var Bmont = _strDate.Substring(4, 2);
-                var Bday = _strDate.Substring(6, 2);
-                return new DateTime(Convert.ToInt32(Byear), Convert.ToInt32(Bmont), Convert.ToInt32(Bday));
+                var year = _strDate.Substring(0, 4);
+                var month = _strDate.Substring(4, 2);
+                var day = _strDate.Substring(6, 2);
+                return new DateTime(Convert.ToInt32(year), Convert.ToInt32(month), Convert.ToInt32(day));
             }
 
             return DateTime.Now;

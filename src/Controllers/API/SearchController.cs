@@ -38,14 +38,14 @@ namespace SmartReferPACS.Controllers.API
             {
                 ConPACS conpacs = new ConPACS();
 
-                var reslut = await conpacs.Search(hn);
+                var result = await conpacs.Search(hn);
 
-                if (reslut.Count > 1)
+                if (result.Count > 1)
                 {
                     List<Models.DicomData> data = new List<Models.DicomData>();
-                    for (int i = 0; i < reslut.Count - 1; i++)
+                    for (int i = 0; i < result.Count - 1; i++)
                     {
-                        var value = reslut[i];
+                        var value = result[i];
                         Models.DicomData dicomData = new Models.DicomData()
                         {
                             StudyDate = value.GetString(Dicom.DicomTag.StudyDate).ToDateFromDicom(),
