@@ -70,8 +70,7 @@ namespace SmartReferPACS.Controllers
                 request.AddParameter("username", username);
                 request.AddParameter("password", password);
                 IRestResponse response = client.Execute(request);
-                JObject ret = new JObject();
-                ret = JsonConvert.DeserializeObject<JObject>(response.Content);
+                JObject ret = JsonConvert.DeserializeObject<JObject>(response.Content);
                 if (Convert.ToBoolean(ret?["ok"]))
                 {
                     _logger.LogInformation("fullname:" + ret["payload"]["info"][0]["fullname"].ToString());

@@ -170,7 +170,6 @@ namespace SmartReferPACS.Controllers
             request.AlwaysMultipartFormData = true;
             IRestResponse response = client.Execute(request);
             System.Console.WriteLine(response.Content);
-            MemoryStream memoryStream = new MemoryStream(response.RawBytes);
             return File(response.RawBytes, "image/jpeg");
 
         }

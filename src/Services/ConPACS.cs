@@ -118,8 +118,6 @@ namespace SmartReferPACS.Services
         /// </summary>
         public async Task<string> DownloadImage(string _studyUID, string _serieUids)
         {
-            List<DicomDataset> dsList = new List<DicomDataset>();
-            List<string> fileList = new List<string>();
             string dicom_file = System.IO.Directory.GetCurrentDirectory() + System.IO.Path.DirectorySeparatorChar+"Send"+ System.IO.Path.DirectorySeparatorChar+ _serieUids + ".dcm";
             DicomClient client = new DicomClient();
             var cmoverequest = new DicomCMoveRequest(storeScpConfig["ae"].ToString(), _serieUids);

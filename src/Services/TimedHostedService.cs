@@ -62,7 +62,6 @@ namespace SmartReferPACS.Services
                         continue;
                     }
                     var item = data[0];
-                    string _apiUrl = config.StoreScp.MyAPIUrl;
                     _logger.LogInformation("Monitor Loop Is Runing." + data[0].SmartReferNo);
                     data[0].StatusMessage = "กำลังส่ง...";
                     db.SaveChanges();

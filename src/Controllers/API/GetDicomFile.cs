@@ -30,14 +30,13 @@ namespace SmartReferPACS.Controllers.API
         public async System.Threading.Tasks.Task Post([FromHeader] string token, [FromForm] string StudyInstanceUID)
         {
             MyConfig config = new MyConfig();
-            PacsServerConfig pacsConfig = config.PacsServer;
             StoreScpConfig scpConfig = config.StoreScp;
             
             if (token == scpConfig.MyAPIToken)
             {
                 ConPACS conpacs = new ConPACS();
                 //ดึงภาพ จาก catrhanPACS มาไว้ ที่ Smartpacs
-                string query = await conpacs.DownloadImage(null,StudyInstanceUID);
+                await conpacs.DownloadImage(null,StudyInstanceUID);
             }
         }
 

@@ -47,7 +47,6 @@ namespace SmartReferPACS.Controllers.API
         public async Task Post([FromHeader] string token,[FromBody] ImportDicomData value)
         {
             MyConfig config = new MyConfig();
-            PacsServerConfig pacsConfig = config.PacsServer;
             StoreScpConfig scpConfig = config.StoreScp;
 
             if (token == scpConfig.MyAPIToken)

@@ -29,7 +29,6 @@ namespace SmartReferPACS.Controllers.API
         public void Post([FromHeader] string token, [FromForm] Models.ReferDicom value)
         {
             MyConfig config = new MyConfig();
-            PacsServerConfig pacsConfig = config.PacsServer;
             StoreScpConfig scpConfig = config.StoreScp;
             if (token == scpConfig.MyAPIToken)
             {

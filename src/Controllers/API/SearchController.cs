@@ -32,7 +32,6 @@ namespace SmartReferPACS.Controllers.API
         public async Task<string> Post([FromHeader] string token, [FromForm] string hn)
         {
             MyConfig config = new MyConfig();
-            PacsServerConfig pacsConfig = config.PacsServer;
             StoreScpConfig scpConfig = config.StoreScp;
             if (token == scpConfig.MyAPIToken)
             {
